@@ -380,12 +380,11 @@ internal sealed class TrayApp : ApplicationContext {
         p.WaitForExit(3000);
         foreach (var line in txt.Split('\n')) {
           var ln = line.Trim();
-          // Substring match on ":" plus the port, so port 417 also matches lines for 4173; the
-          // first LISTENING line wins and its last column is the PID.
-          if (ln.IndexOf(":" + _port, StringComparison.Ordinal) < 0) continue;
-          if (ln.IndexOf("LISTENING", StringComparison.OrdinalIgnoreCase) < 0) continue;
           var parts = ln.Split(new[]{' '}, StringSplitOptions.RemoveEmptyEntries);
-          if (parts.Length < 5) continue;
+          // The local address (second column) must end in ":" plus the port exactly, so 41730 is
+          // not taken for 4173; the first LISTENING line wins and its last column is the PID.
+          if (parts.Length < 5 || !parts[1].EndsWith(":" + _port, StringComparison.Ordinal)) continue;
+          if (ln.IndexOf("LISTENING", StringComparison.OrdinalIgnoreCase) < 0) continue;
           int pid;
           if (int.TryParse(parts[parts.Length - 1], out pid)) return pid;
         }
