@@ -9,6 +9,12 @@ using System.Text;
 
 namespace ServiceCenterServer {
   internal static class Program {
+    // The tray reads stdout into its log; a tray that exits and leaves the server running closes
+    // that pipe, and the server goes on without its output.
+    private static void Say(string line) {
+      try { Console.WriteLine(line); } catch (IOException) { }
+    }
+
     private static int Main() {
       int port;
       if (!int.TryParse(Environment.GetEnvironmentVariable("PORT"), out port)) port = 4173;
@@ -24,11 +30,11 @@ namespace ServiceCenterServer {
       string token = BitConverter.ToString(random).Replace("-", "").ToLowerInvariant();
       Directory.CreateDirectory("data");
       File.WriteAllText(Path.Combine("data", "runtime.json"), "{\"port\": " + port + ", \"token\": \"" + token + "\"}");
-      Console.WriteLine("listening on http://127.0.0.1:" + port + "/");
+      Say("listening on http://127.0.0.1:" + port + "/");
       while (true) {
         var ctx = listener.GetContext();
         string method = ctx.Request.HttpMethod, path = ctx.Request.Url.AbsolutePath;
-        Console.WriteLine(method + " " + path);
+        Say(method + " " + path);
         int status = 200;
         string type = "application/json", body;
         bool stop = false;
@@ -55,11 +61,11 @@ namespace ServiceCenterServer {
           ctx.Response.Close();
         } catch (Exception ex) {
           // HttpListener may have answered a malformed request itself (a POST without a length).
-          Console.WriteLine("no answer sent: " + ex.Message);
+          Say("no answer sent: " + ex.Message);
           continue;
         }
         if (stop) {
-          Console.WriteLine("stopped by /api/local/stop");
+          Say("stopped by /api/local/stop");
           listener.Stop();
           return 0;
         }
