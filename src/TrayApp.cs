@@ -24,6 +24,7 @@ internal sealed class TrayApp : ApplicationContext {
   private readonly string _log;
   private NotifyIcon _icon;
   private Process _server;
+  private readonly object _logLock = new object();
   private Mutex _mutex;
   private System.Windows.Forms.Timer _balloon;
 
@@ -327,15 +328,17 @@ internal sealed class TrayApp : ApplicationContext {
     // Runs even after a graceful stop so a server that ignored the request is still killed; the
     // catch covers a process that exited between the check and Kill.
     try { if (_server != null && !_server.HasExited) { _server.Kill(); _server.WaitForExit(4000); } } catch { }
+    if (_server != null) _server.Dispose();
     _server = null;
     // Covers a server this tray did not start (for example from a previous tray run); only node or
     // ServiceCenterServer processes are killed, never another program holding the port.
     int pid = FindServerPid();
     if (pid > 0) {
       try {
-        var p = Process.GetProcessById(pid);
-        string pn = p.ProcessName.ToLowerInvariant();
-        if (pn == "node" || pn == "servicecenterserver") { p.Kill(); p.WaitForExit(4000); }
+        using (var p = Process.GetProcessById(pid)) {
+          string pn = p.ProcessName.ToLowerInvariant();
+          if (pn == "node" || pn == "servicecenterserver") { p.Kill(); p.WaitForExit(4000); }
+        }
       } catch { }
     }
     _server = null;
@@ -398,7 +401,8 @@ internal sealed class TrayApp : ApplicationContext {
     try {
       var d = Path.GetDirectoryName(_log);
       if (!Directory.Exists(d)) Directory.CreateDirectory(d);
-      File.AppendAllText(_log, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + text + Environment.NewLine, System.Text.Encoding.UTF8);
+      // Output and error lines arrive on two pool threads; one writer at a time keeps both.
+      lock (_logLock) File.AppendAllText(_log, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + text + Environment.NewLine, System.Text.Encoding.UTF8);
     } catch { }
   }
 }

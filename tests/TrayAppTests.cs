@@ -66,7 +66,8 @@ public sealed class TrayAppTests : IDisposable {
   public void RestartStartsANewServer() {
     var tray = NewTray();
     tray.Start();
-    var first = (Process)Field(tray, "_server");
+    // A second object for the same process: the tray disposes its own when it stops the server.
+    var first = Process.GetProcessById(((Process)Field(tray, "_server")).Id);
     int firstId = first.Id;
     string token = Token();
     Click(tray, "Перезапустить сервер");
