@@ -408,7 +408,6 @@ internal sealed class TrayApp : ApplicationContext {
 }
 
 internal static class Program {
-  [STAThread]
   private static int ResolvePort(string[] args) {
     string e = "";
     for (int i = 0; i < args.Length; i++) {
