@@ -12,7 +12,7 @@ using Microsoft.Win32;
 /// ExitThread is called from ExitTray.
 /// </summary>
 internal sealed class TrayApp : ApplicationContext {
-  private const int DefaultPort = 4173;
+  internal const int DefaultPort = 4173;
   private const string RunKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Run";
   private const string RunValueName = "UchetOnline";
   private int _port;
@@ -421,7 +421,7 @@ internal static class Program {
     int p;
     // Ports below 1024 or invalid input fall back to 4173; a later --port argument overrides an
     // earlier one, and UCHET_PORT is used only when no argument is given.
-    if (!int.TryParse(e, out p) || p < 1024 || p > 65535) return 4173;
+    if (!int.TryParse(e, out p) || p < 1024 || p > 65535) return TrayApp.DefaultPort;
     return p;
   }
   [STAThread]
