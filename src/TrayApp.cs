@@ -341,7 +341,6 @@ internal sealed class TrayApp : ApplicationContext {
         }
       } catch { }
     }
-    _server = null;
   }
 
   private void StopServerAndExit() {
