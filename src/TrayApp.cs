@@ -117,8 +117,7 @@ internal sealed class TrayApp : ApplicationContext {
   }
 
   public void Start() {
-    bool ok = EnsureServer();
-    if (ok) {
+    if (EnsureServer()) {
       OpenSite();
       try { _balloon.Start(); } catch { }
       ShowBalloon("Сервер запущен. Сайт открыт в браузере.", ToolTipIcon.Info);
@@ -306,8 +305,7 @@ internal sealed class TrayApp : ApplicationContext {
 
   private void RestartServer() {
     StopServer(true);
-    bool ok = StartServer();
-    if (ok) {
+    if (StartServer()) {
       OpenSite();
       ShowBalloon("Сервер перезапущен.", ToolTipIcon.Info);
     } else {
@@ -316,8 +314,7 @@ internal sealed class TrayApp : ApplicationContext {
   }
 
   private void StopServer(bool keepTray) {
-    bool graceful = RequestLocalStop();
-    if (graceful) {
+    if (RequestLocalStop()) {
       // Ждём до ~6 секунд, пока сервер завершится сам.
       for (int i = 0; i < 40; i++) {
         Thread.Sleep(150);
