@@ -162,10 +162,10 @@ internal sealed class TrayApp : ApplicationContext {
   }
 
   private void RefreshPort() {
-    string pp = ReadRuntimeValue("port");
+    string portText = ReadRuntimeValue("port");
     int p;
     // Values outside 1..65535 or non-numeric are ignored and the current port is kept.
-    if (!int.TryParse(pp, out p) || p <= 0 || p > 65535) return;
+    if (!int.TryParse(portText, out p) || p <= 0 || p > 65535) return;
     if (p == _port) return;
     _port = p;
     _url = "http://127.0.0.1:" + p + "/";
@@ -405,19 +405,19 @@ internal sealed class TrayApp : ApplicationContext {
 
 internal static class Program {
   private static int ResolvePort(string[] args) {
-    string e = "";
+    string portText = "";
     for (int i = 0; i < args.Length; i++) {
       if (args[i].StartsWith("--port=", StringComparison.OrdinalIgnoreCase)) {
-        e = args[i].Substring("--port=".Length);
+        portText = args[i].Substring("--port=".Length);
       } else if ((args[i] == "--port" || args[i] == "-p") && i + 1 < args.Length) {
-        e = args[++i];
+        portText = args[++i];
       }
     }
-    if (string.IsNullOrWhiteSpace(e)) e = Environment.GetEnvironmentVariable("UCHET_PORT") ?? "";
+    if (string.IsNullOrWhiteSpace(portText)) portText = Environment.GetEnvironmentVariable("UCHET_PORT") ?? "";
     int p;
     // Ports below 1024 or invalid input fall back to 4173; a later --port argument overrides an
     // earlier one, and UCHET_PORT is used only when no argument is given.
-    if (!int.TryParse(e, out p) || p < 1024 || p > 65535) return TrayApp.DefaultPort;
+    if (!int.TryParse(portText, out p) || p < 1024 || p > 65535) return TrayApp.DefaultPort;
     return p;
   }
   [STAThread]
